@@ -123,7 +123,7 @@ namespace TwitchClient
                             bool isPlainFileName = emoteArr[0].IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
                             if (isPlainFileName && !System.IO.File.Exists(filePath))
                             {
-                                string url = "http://static-cdn.jtvnw.net/emoticons/v1/" + emoteArr[0] + "/1.0";
+                                string url = (Environment.GetEnvironmentVariable("TWITCH_EMOTE_URL") ?? "http://static-cdn.jtvnw.net/emoticons/v1/") + emoteArr[0] + "/1.0";
                                 EmoteWebClient wc = new EmoteWebClient();
                                 try
                                 {

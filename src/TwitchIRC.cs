@@ -148,7 +148,7 @@ namespace TwitchClient
         /// </summary>
         public async Task ConnectAsync(TwitchRestClient twitchClient, bool ssl = true)
         {
-            string server = "irc.chat.twitch.tv";
+            string server = Environment.GetEnvironmentVariable("TWITCH_IRC_SERVER") ?? "irc.chat.twitch.tv";
             try
             {
                 string token = twitchClient.GetToken();

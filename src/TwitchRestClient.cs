@@ -14,9 +14,9 @@ namespace TwitchClient
     /// </summary>
     public class TwitchRestClient
     { 
-        private static byte[] Entropy = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        internal static byte[] Entropy = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-        private readonly string clientId = "YOUR_CLIENT_ID";
+        internal static readonly string clientId = "YOUR_CLIENT_ID";
 
         private readonly string token;
         private readonly string username;
@@ -26,7 +26,7 @@ namespace TwitchClient
         {
             // Adds TLS 1.1 and 1.2 to whatever protocols are already enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            client = new RestClient("https://api.twitch.tv/helix");
+            client = new RestClient(Environment.GetEnvironmentVariable("TWITCH_API_URL") ?? "https://api.twitch.tv/helix");
 
             byte[] encryptedAccessToken = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\LANLETRA\CN\Twitch", "token", "");
             if (encryptedAccessToken != null && encryptedAccessToken.Length > 0)
