@@ -34,8 +34,8 @@ namespace TwitchClient
             }
 
             this.User = this.Nick;
-            // Removes the CTCP ACTION marker that /me messages carry.
-            this.Message = ircMsg.Parameters[1].Replace("\u0001ACTION ", "");
+            // Removes the CTCP ACTION marker that /me messages carry, and its closing \u0001.
+            this.Message = ircMsg.Parameters[1].Replace("\u0001ACTION ", "").TrimEnd('\u0001');
             this.Color = "";
             this.Emotes = "";
             this.Moderator = false;
