@@ -54,18 +54,16 @@ namespace TwitchClient.Tests
             return Task.Run(() => TwitchClient.Main(args));
         }
 
-        private static T WaitFor<T>(Func<T> found)
+        private static void WaitFor(Func<bool> found)
         {
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; !found(); i++)
             {
-                T value = found();
-                if (value != null && !value.Equals(false) && !value.Equals(""))
+                if (i == 40)
                 {
-                    return value;
+                    throw new TimeoutException();
                 }
                 Thread.Sleep(500);
             }
-            throw new TimeoutException();
         }
 
         private static List<HostWindows.Message> Received(string window, int msg)
@@ -87,8 +85,8 @@ namespace TwitchClient.Tests
             try
             {
                 Task main = Run("authenticate");
-                string address = WaitFor(() => Regex.Match(output.ToString(), @"http\S+").Value);
-                new WebClient().DownloadString(address + "&login=alice");
+                WaitFor(() => output.ToString().Contains("http"));
+                new WebClient().DownloadString(Regex.Match(output.ToString(), @"http\S+").Value + "&login=alice");
                 Assert.True(main.Wait(20000));
             }
             finally
@@ -166,7 +164,7 @@ namespace TwitchClient.Tests
                 Assert.Equal("25:3,7/", chat.Emotes);
                 Assert.True(chat.Moderator && chat.Subscriber);
             }
-            Assert.True(WaitFor(() => File.Exists(emote)));
+            WaitFor(() => File.Exists(emote));
 
             HostWindows.Answer = 0;
             Assert.True(main.Wait(10000));

@@ -51,8 +51,9 @@ namespace Stubs
 
         public static void Main(string[] args)
         {
-            Start(args.Length > 0 ? int.Parse(args[0]) : 8089, args.Length > 1 ? int.Parse(args[1]) : 443);
-            Console.WriteLine("Twitch stand-in: http://localhost:{0}/ and chat over TLS on port {1}", httpPort, args.Length > 1 ? args[1] : "443");
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8089, chatPort = args.Length > 1 ? int.Parse(args[1]) : 443;
+            Start(port, chatPort);
+            Console.WriteLine("Twitch stand-in: http://localhost:{0}/ and chat over TLS on port {1}", port, chatPort);
             Thread.Sleep(Timeout.Infinite);
         }
 
