@@ -162,8 +162,8 @@ namespace TwitchClient
 
                                     lock (chatLock)
                                     {
-                                        ccs.NumOfChats = ChatMessages.Count;
-                                        // The struct carries a fixed 20 chat slots.
+                                        // The struct carries a fixed 20 chat slots; the newest 20 are sent.
+                                        ccs.NumOfChats = Math.Min(ChatMessages.Count, 20);
                                         ccs.Chats = new DVRShared.CHATSTRUCT[20];
                                         // This makes REST calls while holding the lock, so
                                         // incoming chat waits until they return.

@@ -150,6 +150,13 @@ namespace TwitchClient.Tests
                     bob.WriteLine("PRIVMSG #alice :hi Kappa");
                     return Received("DVR", WM_COPYDATA).Any(m => m.Chats.NumOfChats > 0);
                 });
+                // More lines in one second than the 20 slots: the update counts the 20 it carries.
+                for (int i = 0; i < 45; i++)
+                {
+                    bob.WriteLine("PRIVMSG #alice :line " + i);
+                }
+                WaitFor(() => Received("DVR", WM_COPYDATA).Any(m => m.Chats.NumOfChats == 20));
+                Assert.Equal(20, Received("DVR", WM_COPYDATA).Max(m => m.Chats.NumOfChats));
             }
 
             foreach (string window in new[] { "CN", "DVR" })
