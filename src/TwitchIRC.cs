@@ -61,7 +61,8 @@ namespace TwitchClient
         }
 
         /// <summary>
-        /// Runs until the stream ends or fails, then calls Disconnect, which raises Disconnected.
+        /// Runs until the stream ends or fails, then calls Disconnect, which raises Disconnected,
+        /// unless that stream was closed already.
         /// </summary>
         private async void ReadAsync()
         {
@@ -80,13 +81,16 @@ namespace TwitchClient
                 string message = "";
                 int bufferSize = 1024;
                 byte[] buffer = new byte[bufferSize];
+                // Keeps the bytes of a character that a read splits until the next read completes it.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bufferSize)];
 
                 try
                 {
                     int bytes;
                     while ((bytes = await stream.ReadAsync(buffer, 0, bufferSize)) > 0)
                     {
-                        message += (Encoding.UTF8.GetString(buffer, 0, bytes));
+                        message += new string(chars, 0, decoder.GetChars(buffer, 0, bytes, chars, 0));
 
                         // A line can arrive split across reads. The piece after the last '\n' is
                         // kept and completed by the next read.
@@ -108,7 +112,11 @@ namespace TwitchClient
                    
                 }
 
-                Disconnect();
+                // After a Disconnect and a reconnect, the fields hold the new connection: it stays open.
+                if (stream == networkStream || stream == sslStream)
+                {
+                    Disconnect();
+                }
             }
         }
 

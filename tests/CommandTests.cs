@@ -175,6 +175,16 @@ namespace TwitchClient.Tests
 
             HostWindows.Answer = 0;
             Assert.True(main.Wait(10000));
+
+            // A reconnect from the Disconnected handler is not closed by the old read loop.
+            var irc = new TwitchIRC();
+            int disconnects = 0;
+            irc.Disconnected += (s, e) => { if (++disconnects == 1) irc.ConnectAsync(new TwitchRestClient()).Wait(); };
+            irc.ConnectAsync(new TwitchRestClient()).Wait();
+            irc.Disconnect();
+            Thread.Sleep(2000);
+            Assert.Equal(1, disconnects);
+            irc.Disconnect();
         }
 
         [Fact]
