@@ -28,7 +28,7 @@ namespace TwitchClient
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             client = new RestClient(Environment.GetEnvironmentVariable("TWITCH_API_URL") ?? "https://api.twitch.tv/helix");
 
-            byte[] encryptedAccessToken = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\LANLETRA\CN\Twitch", "token", "");
+            byte[] encryptedAccessToken = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\LANLETRA\CN\Twitch", "token", null);
             if (encryptedAccessToken != null && encryptedAccessToken.Length > 0)
             {
                 // Decrypts with the current user's DPAPI key. The token is UTF-16 text, and
@@ -44,7 +44,7 @@ namespace TwitchClient
             // Construction already makes two API calls. It throws when no channel comes back, so a
             // bad or missing token fails here.
             var channel = GetChannelInformation();
-            if (channel == null || string.IsNullOrWhiteSpace(channel.data[0].broadcaster_name))
+            if (channel == null || channel.data == null || channel.data.Count == 0 || string.IsNullOrWhiteSpace(channel.data[0].broadcaster_name))
             {
                 throw new Exception("Couldn't get the channel name!");
             }
@@ -74,6 +74,10 @@ namespace TwitchClient
 
             var response = client.Execute<User>(request);
             var exception = response.ErrorException;
+            if (!response.IsSuccessful)
+            {
+                throw new Exception("Couldn't get the user!", exception);
+            }
 
             return response.Data;
         }
@@ -100,6 +104,10 @@ namespace TwitchClient
 
             var response = client.Execute<StreamKey>(request);
             var exception = response.ErrorException;
+            if (!response.IsSuccessful)
+            {
+                throw new Exception("Couldn't get the stream key!", exception);
+            }
 
             return response.Data.data[0].stream_key;
         }

@@ -216,6 +216,7 @@ namespace TwitchClient.Tests
             Run("unknown").Wait();
             Run("get_stream_details").Wait();
             Run("get_stream_connection").Wait();
+            Assert.Equal("Couldn't get the user!", Assert.Throws<Exception>(() => new TwitchRestClient()).Message);
 
             Assert.Null(Registry.GetValue(DVRKey, "TwitchStreamTitle", null));
             Assert.Null(Registry.GetValue(DVRKey, "TwitchStreamUrl", null));
