@@ -1,6 +1,7 @@
 using System;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Text;
 using System.IO;
@@ -112,7 +113,8 @@ namespace TwitchClient
                    
                 }
 
-                // After a Disconnect and a reconnect, the fields hold the new connection: it stays open.
+                // Only while this loop's stream is still the open one: after a Disconnect the fields
+                // are empty or hold a new connection, which stays open.
                 if (stream == networkStream || stream == sslStream)
                 {
                     Disconnect();
@@ -222,15 +224,15 @@ namespace TwitchClient
         /// </summary>
         public void Disconnect()
         {
+            // Each stream leaves its field before it is closed, so that its read loop no longer
+            // finds it there.
             if (networkStream != null)
             {
-                networkStream.Close();
-                networkStream = null;
+                Interlocked.Exchange(ref networkStream, null).Close();
             }
             if (sslStream != null)
             {
-                sslStream.Close();
-                sslStream = null;
+                Interlocked.Exchange(ref sslStream, null).Close();
             }
             if (tcp != null)
             {
