@@ -63,7 +63,7 @@ namespace TwitchClient
 
         /// <summary>
         /// Runs until the stream ends or fails, then calls Disconnect, which raises Disconnected,
-        /// unless that stream was closed already.
+        /// unless Disconnect has closed that stream already.
         /// </summary>
         private async void ReadAsync()
         {
