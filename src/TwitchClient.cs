@@ -151,7 +151,7 @@ namespace TwitchClient
                                         ircReconnect = false;
                                         // Not awaited, so updates keep going out while the
                                         // connection is being made.
-                                        Task.Run(async () => { await irc.ConnectAsync(objClient); return; });
+                                        Task.Run(async () => { await irc.ConnectAsync(objClient); });
                                     }
 
                                     // wait for a second
@@ -198,7 +198,7 @@ namespace TwitchClient
 
                                     // prepare COPYDATASTRUCT and send it to server
                                     DVRShared.COPYDATASTRUCT cds = new DVRShared.COPYDATASTRUCT();
-                                    cds.dwData = new IntPtr(0);
+                                    cds.dwData = IntPtr.Zero;
                                     cds.cbData = iCCSSizeBuffer;
                                     cds.lpData = pCCSBuffer;
 
@@ -231,7 +231,7 @@ namespace TwitchClient
                     }
                 }
             }
-            catch(Exception ex)
+            catch(Exception)
             {
             
             }

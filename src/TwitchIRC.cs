@@ -108,7 +108,7 @@ namespace TwitchClient
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                    
                 }
@@ -146,7 +146,7 @@ namespace TwitchClient
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                
             }

@@ -91,7 +91,6 @@ namespace TwitchClient
             request.AddQueryParameter("broadcaster_id", GetUser().data[0].id);
 
             var response = client.Execute<Channel>(request);
-            var exception = response.ErrorException;
 
             return response.Data;
         }
