@@ -23,9 +23,9 @@ namespace TwitchClient
             {
                 // Tags are the text between '@' and the first space. A line with tags but no space
                 // throws here.
-                string rawLine = rawMessage.Substring(1, rawMessage.IndexOf(' ') - 1);
+                string rawTags = rawMessage.Substring(1, rawMessage.IndexOf(' ') - 1);
                 rawMessage = rawMessage.Substring(rawMessage.IndexOf(' ') + 1);
-                Tags = rawLine.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                Tags = rawTags.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             if (rawMessage.StartsWith(":"))

@@ -132,7 +132,7 @@ namespace TwitchClient
                             if (!checker.IsRunning())
                             {
                                 ChatMessages = new List<TwitchChatMessage>();
-                                TwitchRestClient objClient = new TwitchRestClient();
+                                TwitchRestClient twitchClient = new TwitchRestClient();
                                 irc = new TwitchIRC();
                                 irc.RawMessageReceived += Irc_RawMessageReceived;
                                 irc.ChatMessageReceived += Irc_ChatMessageReceived;
@@ -151,7 +151,7 @@ namespace TwitchClient
                                         ircReconnect = false;
                                         // Not awaited, so updates keep going out while the
                                         // connection is being made.
-                                        Task.Run(async () => { await irc.ConnectAsync(objClient); });
+                                        Task.Run(async () => { await irc.ConnectAsync(twitchClient); });
                                     }
 
                                     // wait for a second
@@ -166,7 +166,7 @@ namespace TwitchClient
                                         ccs.Chats = new DVRShared.CHATSTRUCT[20];
                                         // This makes REST calls while holding the lock, so
                                         // incoming chat waits until they return.
-                                        ccs.Viewers = objClient.GetViewerCount();
+                                        ccs.Viewers = twitchClient.GetViewerCount();
 
                                         if (ChatMessages.Count > 0)
                                         {
